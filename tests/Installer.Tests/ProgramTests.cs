@@ -12,13 +12,13 @@ namespace Installer.Tests
         private const string DeviceKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\BRIVERIA\Flip Service";
 
         /// <summary>
-        /// Runs Installer.exe under Mono in its own folder, with the stand-ins of stubs/ beside it, as the README does
+        /// Runs Installer.exe under Mono in its own folder, with the stand-ins of stubs/ beside it but the missing one, as the README does
         /// </summary>
-        private static string RunInstaller(string args, out int exitCode)
+        private static string RunInstaller(string args, string missing, out int exitCode)
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
             string stubs = Path.GetFullPath(Path.Combine(folder, "../../../../../stubs"));
-            ProcessStartInfo startInfo = new ProcessStartInfo("sh", "-c \"cp '" + stubs + "'/* . && mono Installer.exe " + args + "\"");
+            ProcessStartInfo startInfo = new ProcessStartInfo("sh", "-c \"cp '" + stubs + "'/* . && rm -f " + missing + " && mono Installer.exe " + args + "\"");
             startInfo.WorkingDirectory = folder;
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardOutput = true;
@@ -36,7 +36,7 @@ namespace Installer.Tests
         public void InstallReservesTheUrlAndRegistersTheService()
         {
             int exitCode;
-            string output = RunInstaller("", out exitCode);
+            string output = RunInstaller("", "", out exitCode);
 
             Assert.Equal(0, exitCode);
             Assert.Matches(@"netsh\.exe http add urlacl url=http://\+:80/FilpWifiPowerManager\.svc user=\\?Everyone", output);
@@ -56,7 +56,7 @@ namespace Installer.Tests
             }
 
             int exitCode;
-            string output = RunInstaller("u", out exitCode);
+            string output = RunInstaller("u", "", out exitCode);
 
             Assert.Equal(0, exitCode);
             Assert.Contains("ReStoreWifiPower.exe", output);
@@ -66,6 +66,16 @@ namespace Installer.Tests
             Assert.Equal(1, Registry.GetValue(DeviceKey, "TouchPad", null));
             Assert.Equal(1, Registry.GetValue(DeviceKey, "LightKeyboard", null));
             Assert.Equal(0, Registry.GetValue(DeviceKey, "GSensor", null));
+        }
+
+        [Fact]
+        public void UninstallGoesOnWhenAHelperIsMissing()
+        {
+            int exitCode;
+            string output = RunInstaller("u", "RestorePTP.exe", out exitCode);
+
+            Assert.Contains("ServiceRegister.exe uninstall", output);
+            Assert.Contains("ServiceRegister uninstall finish", output);
         }
 
         [Fact]

@@ -26,10 +26,10 @@ namespace Installer
 					// ReStore to default
 					Process p;
 					p = RunProcess(curPath + "\\ReStoreWifiPower.exe", "");
-					p.WaitForExit(10000);
+					p?.WaitForExit(10000);
 
 					p = RunProcess(curPath + "\\RestorePTP.exe", "");
-					p.WaitForExit(10000);
+					p?.WaitForExit(10000);
 				}
             
 				// Check temp service exist, and then stop it.
@@ -46,10 +46,10 @@ namespace Installer
 					}
 
 					Process p = RunProcess("netsh.exe", create_wcf_command_for_netsh("FilpWifiPowerManager.svc"));
-                    p.WaitForExit(10000);
+                    p?.WaitForExit(10000);
 
 					p = RunProcess(curPath + "\\ServiceRegister.exe", "install");
-					p.WaitForExit();
+					p?.WaitForExit();
 
 					// start BRIVERIA Flip Service service		
 					Program.StartService("BRIVERIA Flip Service", 10000);
@@ -73,7 +73,7 @@ namespace Installer
 
 					// Remove HID Racer
 					Process p = RunProcess(curPath + "\\ServiceRegister.exe", "uninstall");
-					p.WaitForExit();
+					p?.WaitForExit();
 
 					StaticTools.Tools.SetTouchPad(true, new bool[] { true });
 					System.Threading.Thread.Sleep(2000);
@@ -171,6 +171,7 @@ namespace Installer
             }
             catch (Exception)
             {
+                p = null;
             }
             return p;
         }
