@@ -79,12 +79,26 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void SetAutoRunFailsWhenTheTaskXmlIsMissing()
+        public void SetAutoRunReadsTheTaskXmlFromTheInstallerFolder()
         {
             string message = null;
 
             Assert.False(Program.SetAutoRun("CheckFlipService.exe", "Missing.xml", "TargetPath", "CheckFlipService", ref message));
             Assert.Contains("Missing.xml not exist!!", message);
+
+            // The task XML ships beside the installer, whatever folder it is started from
+            message = null;
+            string workingDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetTempPath();
+            try
+            {
+                Program.SetAutoRun("CheckFlipService.exe", "CheckFlipService.xml", "TargetPath", "CheckFlipService", ref message);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = workingDirectory;
+            }
+            Assert.DoesNotContain("not exist!!", message);
         }
 
         [Fact]

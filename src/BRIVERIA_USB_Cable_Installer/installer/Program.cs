@@ -188,11 +188,11 @@ namespace Installer
         public static bool SetAutoRun(string filePath, string taskXMLPath, string keyStr, string taskName, ref string errorMessage)
         {
             bool result = false;
-            if (System.IO.File.Exists(System.Environment.CurrentDirectory + "\\" + taskXMLPath))
+            if (System.IO.File.Exists(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, taskXMLPath)))
             {
                 try
                 {
-                    System.IO.StreamReader sr = new System.IO.StreamReader(System.Environment.CurrentDirectory + "\\" + taskXMLPath);
+                    System.IO.StreamReader sr = new System.IO.StreamReader(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, taskXMLPath));
                     string tmpStr = sr.ReadToEnd();
                     tmpStr = tmpStr.Replace(keyStr, filePath);
 
