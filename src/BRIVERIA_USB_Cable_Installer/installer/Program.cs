@@ -157,14 +157,14 @@ namespace Installer
             return rootDisk;
         }
 
-        static Process RunProcess(string fileNmae, string obj)
+        static Process RunProcess(string fileName, string arguments)
         {
             Process p = null;
             try
             {
                 p = new Process();
-                p.StartInfo.FileName = fileNmae;
-                p.StartInfo.Arguments = obj;
+                p.StartInfo.FileName = fileName;
+                p.StartInfo.Arguments = arguments;
                 p.StartInfo.UseShellExecute = false;
                 p.StartInfo.CreateNoWindow = true;
                 p.Start();
